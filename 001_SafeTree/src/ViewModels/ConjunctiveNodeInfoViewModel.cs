@@ -1,0 +1,297 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using SafeTree.Infrastructure;
+using SafeTree.Models;
+using static SafeTree.Models.NodeBase;
+
+namespace SafeTree.ViewModels
+{
+    /// <summary>
+    /// Editing view model for a conjunctive node. It keeps its own copy of the node fields,
+    /// validates user edits, forwards valid ones to the data model and takes changes coming back
+    /// from the node.
+    /// </summary>
+    public class ConjunctiveNodeInfoViewModel : INotifyPropertyChanged, INotifyDataErrorInfo, IViewModel
+    {
+        #region Fields 
+        private readonly AppDataModel _context;
+
+        private string _key;
+        private double _fit;
+        private NodeBase.NodeTypeEnum _type;
+        private string _description;
+        private bool _disabled;
+        /// <summary>
+        /// True while a change from the model is being applied, so that change is not sent back to
+        /// the model.
+        /// </summary>
+        private bool _isModelUpdate = false;
+        #endregion
+
+        #region public properties
+        public string Key
+        {
+            get { return _key; }
+            set
+            {
+                // Null becomes empty and surrounding spaces are dropped before any comparison.
+                value = value?.Trim() ?? string.Empty;
+                if (_key?.Equals(value) == true)
+                {
+                    return;
+                }
+                // The node's own current key is checked first; otherwise KeyExists would report it
+                // as a duplicate.
+                if (Node.Key.Equals(value))
+                {
+                    ClearErrors("Key");
+                }
+                else if (string.IsNullOrEmpty(value))
+                {
+                    AddError("Key", "Key cannot be empty");
+                }
+                else if (_context.KeyExists(value))
+                {
+                    AddError("Key", "Key already exists");
+                }
+                else
+                {
+                    ClearErrors("Key");
+                }
+                // An invalid value is still stored and raised so the field shows it with its
+                // error. It is not forwarded while the error is recorded.
+                _key = value;
+                RaisePropChanged("Key");
+            }
+        }
+        public double Fit
+        {
+            get { return _fit; }
+            set
+            {
+                if (_fit == value)
+                {
+                    return;
+                }
+                // Zero is accepted; only negative values are errors.
+                if(value < 0)
+                {
+                    AddError("Fit", "Expected positive value");
+                }
+                else
+                {
+                    ClearErrors("Fit");
+                }
+                _fit = value;
+                RaisePropChanged("Fit");
+            }
+        }
+        public NodeTypeEnum Type
+        {
+            get { return _type; }
+            set
+            {
+                if (_type == value)
+                {
+                    return;
+                }
+                _type = value;
+                RaisePropChanged("Type");
+            }
+        }
+        public static IReadOnlyDictionary<NodeTypeEnum, string> Types => NodeTypesEnumMap;
+        public string Description
+        {
+            get { return _description; }
+            set
+            {
+                if (_description?.Equals(value) == true)
+                {
+                    return;
+                }
+                _description = value;
+                RaisePropChanged("Description");
+            }
+        }
+
+        public bool Disabled
+        {
+            get { return _disabled; }
+            set
+            {
+                if (_disabled == value)
+                {
+                    return;
+                }
+                _disabled = value;
+                RaisePropChanged("Disabled");
+            }
+        }
+
+        public bool IsDeleteEnabled => DeleteNodeCommand?.CanExecute(Node) ?? false;
+
+        public DelegateCommand AddChildCommand { get; set; }
+        public DelegateCommand DeleteNodeCommand { get; set; }
+        public DelegateCommand<NodeTypeEnum> ChangeTypeCommand { get; set; }
+        public ConjunctiveNode Node { get; }
+
+        #endregion
+
+        #region INotifyDataErrorInfo
+        private readonly Dictionary<string, List<string>> _errors = new Dictionary<string, List<string>>();
+        #endregion
+
+        public ConjunctiveNodeInfoViewModel(AppDataModel context, ConjunctiveNode node)
+        {
+            _context = context;
+            Node = node;
+            _key = node.Key;
+            _fit = node.Fit;
+            _type = node.Type;
+            _description = node.Description ?? string.Empty;
+            _disabled = node.Disabled;
+
+            // These handlers keep this view model reachable from the node until Detach is called.
+            node.PropertyChanged += ReceiveModelPropertyChange;
+            node.CollectionChanged += ReceiveModelCollectionChange;
+            // Every change to this view model's own properties passes through
+            // SendModelPropertyChange, which decides what reaches the model.
+            this.PropertyChanged += SendModelPropertyChange;
+        }
+
+        public void Detach()
+        {
+            Node.PropertyChanged -= ReceiveModelPropertyChange;
+            Node.CollectionChanged -= ReceiveModelCollectionChange;
+        }
+
+        private void ReceiveModelCollectionChange(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+        {
+            // Adding or removing children can change whether the node may be deleted.
+            // DeleteNodeCommand must be set before the node raises any event.
+            _isModelUpdate = true;
+            RaisePropChanged("IsDeleteEnabled");
+            DeleteNodeCommand.RaiseCanExecuteChanged();
+            _isModelUpdate = false;
+        }
+
+        private void ReceiveModelPropertyChange(object sender, PropertyChangedEventArgs e)
+        {
+            _isModelUpdate = true;
+            var m = sender as ConjunctiveNode; 
+            switch (e.PropertyName)
+            {
+                // These cases rely on the node using the same property names as this view model.
+                case nameof(Key):
+                    Key = m.Key;
+                    break;
+                case nameof(Fit):
+                    Fit = m.Fit;
+                    break;
+                case nameof(Type):
+                    Type = m.Type;
+                    break;
+                case nameof(Description):
+                    Description = m.Description;
+                    break;
+                case nameof(Disabled):
+                    Disabled = m.Disabled;
+                    break;
+            }
+            DeleteNodeCommand.RaiseCanExecuteChanged();
+            _isModelUpdate = false;
+        }
+
+        private void SendModelPropertyChange(object sender, PropertyChangedEventArgs e)
+        {
+            // GetErrors returns null when a property has no errors, so any result means the value
+            // failed validation and stays local.
+            if (_isModelUpdate || !(GetErrors(e.PropertyName) is null))
+            {
+                return;
+            }
+            switch(e.PropertyName)
+            {
+                case nameof(Key):
+                    _context.SetNodeKey(Node, Key);
+                    break;
+                case nameof(Fit):
+                    // Fit is only taken from the model; a valid Fit set outside a model update
+                    // throws here.
+                    throw new InvalidOperationException("Fit of a conjunctive node cannot be updated directly");
+                case nameof(Type):
+                    // The type change is left to the command; without a command it stays local.
+                    ChangeTypeCommand?.Execute(Type); 
+                    break;
+                case nameof(Description):
+                    _context.SetNodeDescription(Node, Description);
+                    break;
+                case nameof(Disabled):
+                    _context.SetNodeDisabled(Node, Disabled);
+                    break;
+            }
+        }
+        #region INotifyDataErrorInfo
+        public bool HasErrors => _errors.Count > 0;
+        #endregion
+
+        #region INotifyDataErrorInfo members
+        public event EventHandler<DataErrorsChangedEventArgs> ErrorsChanged;
+        public IEnumerable GetErrors(string propertyName)
+        {
+            if (string.IsNullOrEmpty(propertyName))
+            {
+                return _errors.SelectMany(x => x.Value);
+            }
+            else if(this._errors.ContainsKey(propertyName))
+            {
+                return this._errors[propertyName];
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Messages are appended, so repeated invalid edits add entries until ClearErrors removes
+        /// the whole list.
+        /// </summary>
+        protected void AddError(string propertyName, string error)
+        {
+            if (_errors.ContainsKey(propertyName))
+            {
+                _errors[propertyName].Add(error);
+            }
+            else
+            {
+                _errors.Add(propertyName, new List<string> { error });
+            }
+            ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(propertyName));
+        }
+        /// <summary>
+        /// ErrorsChanged is raised only when something was removed.
+        /// </summary>
+        protected void ClearErrors(string propertyName)
+        {
+            if (_errors.ContainsKey(propertyName))
+            {
+                _errors.Remove(propertyName);
+                ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(propertyName));
+            }
+        }
+        #endregion
+
+        #region INotifyPropertyChanged Members
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public void RaisePropChanged(string propName)
+        {
+            if (PropertyChanged != null)
+            {
+                PropertyChanged(this, new PropertyChangedEventArgs(propName));
+            }
+        }
+        #endregion
+    }
+}
