@@ -1,6 +1,6 @@
 using System.Windows;
 using SafeTree.Properties;
-using Vallarix.LMS.LicenseManagement;
+using DraleMex.Licensing;
 using System.Reflection;
 using System.Windows.Media;
 using System.Diagnostics;

@@ -184,7 +184,7 @@ public class AppDataModel : INotifyPropertyChanged {
         // Select a new tree
         var link = FindTreeLink(node);
         var parentLink = link.Parent;
-        CurrentTree = parentLink?.Node ?? TreeLinks[0].Node;
+        CurrentTree = parentLink?.Node ?? TreeLinks.First(x => x.Node != node).Node;
         // Remove the tree
         node.Traverse(current => {
             // Endpoints in other trees that link here are left as they are. GetTreeLinks skips
@@ -462,6 +462,8 @@ public class AppDataModel : INotifyPropertyChanged {
             if (isLinked) {
                 UpdateLinks();
             }
+            // RemoveChild leaves Parent set, so the walk starts at the former parent.
+            UpdateFitValues(node);
         }
     }
 

@@ -9,7 +9,7 @@ using System.Text;
 
 namespace DraleMex.Licensing
 {
-    public class LicenseManager
+    public partial class LicenseManager
     {
         public enum LicenseStateEnum
         {

@@ -11,7 +11,7 @@ namespace DraleMex.Security
     {
         public static void Init()
         {
-            CompositeResolver.RegisterAndSetAsDefault(GetRequiredFormatters(), StandardResolver.Instance, ContractlessStandardResolver.Instance);
+            CompositeResolver.RegisterAndSetAsDefault(GetRequiredFormatters(), new IFormatterResolver[] { StandardResolver.Instance, ContractlessStandardResolver.Instance });
         }
 
         public static IMessagePackFormatter[] GetRequiredFormatters()

@@ -6,6 +6,7 @@ using System.Windows.Shapes;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using DraleMex.Licensing;
+using LicenseManager = DraleMex.Licensing.LicenseManager;
 using System.Diagnostics;
 
 namespace SafeTree.Support.Licensing
@@ -27,12 +28,12 @@ namespace SafeTree.Support.Licensing
 				}
 			};
 			_licenseManager = licenseManager;
-			if (_licenseManager.LicenseState == LicenseManager.LicenseStateEnum.License)
+			if (_licenseManager.LicenseState == LicenseManager.LicenseStateEnum.FullLicense)
 			{
 				_isFull = true;
 				State = "Full License";
 			}
-			else if (_licenseManager.LicenseState == LicenseManager.LicenseStateEnum.Demo)
+			else if (_licenseManager.LicenseState == LicenseManager.LicenseStateEnum.DemoLicense)
 			{
 				var expirationDate = _licenseManager.ExpirationDate;
 				// TimeSpan.Days truncates toward zero. A licence ending in 2 days 20 hours shows
@@ -41,15 +42,15 @@ namespace SafeTree.Support.Licensing
 				State = string.Format("Demo License - {0} days left ({1})",
 					daysLeft, expirationDate.ToShortDateString());
 			}
-			else if (_licenseManager.LicenseState == LicenseManager.LicenseStateEnum.Expired)
+			else if (_licenseManager.LicenseState == LicenseManager.LicenseStateEnum.ExpiredLicense)
 			{
 				State = "Expired License";
 			}
-			else if (_licenseManager.LicenseState == LicenseManager.LicenseStateEnum.None)
+			else if (_licenseManager.LicenseState == LicenseManager.LicenseStateEnum.NoLicense)
 			{
 				State = "No License";
 			}
-			else if (_licenseManager.LicenseState == LicenseManager.LicenseStateEnum.Request)
+			else if (_licenseManager.LicenseState == LicenseManager.LicenseStateEnum.LicenseRequested)
 			{
 				State = "License requested";
 			}
@@ -115,15 +116,15 @@ namespace SafeTree.Support.Licensing
 		private void BtGenerate_Click(object sender, RoutedEventArgs e)
 		{
 			string msg = null;
-			if (_licenseManager.LicenseState == LicenseManager.LicenseStateEnum.Request)
+			if (_licenseManager.LicenseState == LicenseManager.LicenseStateEnum.LicenseRequested)
 			{
 				msg = "A license request already exists. Regenerating the request will invalidate its associated license.\r\n\r\n" +
 					"Do you really want to continue?";
 			}
 			// The states are exclusive, so at most one message is set. None, Expired and unknown
 			// states generate without asking.
-			if (_licenseManager.LicenseState == LicenseManager.LicenseStateEnum.Demo ||
-				_licenseManager.LicenseState == LicenseManager.LicenseStateEnum.License)
+			if (_licenseManager.LicenseState == LicenseManager.LicenseStateEnum.DemoLicense ||
+				_licenseManager.LicenseState == LicenseManager.LicenseStateEnum.FullLicense)
 			{
 				msg = "A license already exists. Regenerating the request will invalidate the current license.\r\n\r\n" +
 					"Do you really want to continue?";
@@ -157,7 +158,7 @@ namespace SafeTree.Support.Licensing
 			}
 			else
 			{
-				Process.Start(MainWindow2.LicenseDir);
+				Process.Start(new ProcessStartInfo(MainWindow2.LicenseDir) { UseShellExecute = true });
 			}
 			// DialogResult is set only after a request has been generated. Closing with Escape or
 			// the find button leaves it unset.
@@ -173,7 +174,7 @@ namespace SafeTree.Support.Licensing
 					"Error", MessageBoxButton.OK, MessageBoxImage.Error);
 				return;
 			}
-			Process.Start(MainWindow2.LicenseDir);
+			Process.Start(new ProcessStartInfo(MainWindow2.LicenseDir) { UseShellExecute = true });
 		}
 
 		LicenseManager _licenseManager;
