@@ -59,6 +59,27 @@ public class ProjectFileTests
     }
 
     [Fact]
+    public void FmeaImportLeavesAnEndPointThatIsNoLongerASink()
+    {
+        var data = Project.New(out var root);
+        var end = (EndPointNode)root.Children[0];
+        const string csv = "Id;Name;ModeRatio;ItemFit\n1;Gear pump;0,4;50\n2;Relief valve;1.0;8\n";
+        data.FmeaItems = ReadFmea(csv);
+        data.SetEndPointType(end, EndPointTypeEnum.FmeaSink);
+        data.SetEndPointFmeaItemId(end, 2);
+        data.SetEndPointType(end, EndPointTypeEnum.Normal);
+        data.SetEndPointFit(end, 5);
+        data.SetNodeDescription(end, "Hand valve");
+
+        data.FmeaItems = ReadFmea(csv);
+
+        Assert.Equal(2, end.FmeaSourceId);
+        Assert.Equal("Hand valve", end.Description);
+        Assert.Equal(5, end.Fit, 9);
+        Assert.Equal(5, root.Fit, 9);
+    }
+
+    [Fact]
     public void ASavedProjectOpensWithEverythingItHeld()
     {
         var data = Project.New(out var main);

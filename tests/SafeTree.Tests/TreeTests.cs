@@ -134,6 +134,19 @@ public class TreeTests
     }
 
     [Fact]
+    public void DuplicateTreeCopiesATreeWhoseRootIsAnAndGate()
+    {
+        var data = Project.New(out var root);
+        var and = data.SetNodeType(root, NodeBase.NodeTypeEnum.Conjunctive);
+        var group = Assert.Single(new GlobalInfoViewModel(data).Groups);
+
+        group.DuplicateCommand.Execute(group);
+
+        var copy = Assert.IsType<ConjunctiveNode>(data.Nodes[and.Key + "*"]);
+        Assert.Same(data.Nodes[and.Children[0].Key + "*"], Assert.Single(copy.Children));
+    }
+
+    [Fact]
     public void RemovingTheFirstTreeSelectsOneThatRemains()
     {
         var data = Project.New(out var first);

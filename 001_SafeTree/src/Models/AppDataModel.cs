@@ -527,8 +527,9 @@ public class AppDataModel : INotifyPropertyChanged {
     /// </summary>
     private void UpdateFmeaItems() {
         // Update FMEA links
-        var fmeaLinks = Nodes.Values.Where(n => n is EndPointNode dn && dn.FmeaSourceId != -1).Cast<EndPointNode>();
-        // Ids no longer in FmeaItems keep their last description and fit.
+        var fmeaLinks = Nodes.Values.Where(n => n is EndPointNode dn && dn.EndType == EndPointNode.EndPointTypeEnum.FmeaSink && dn.FmeaSourceId != -1).Cast<EndPointNode>();
+        // Only FMEA sinks are refreshed; other endpoints keep their id. Ids no longer in FmeaItems
+        // keep their last description and fit.
         foreach (var fmeaLink in fmeaLinks) {
             if (FmeaItems.TryGetValue(fmeaLink.FmeaSourceId, out var item)) {
                 fmeaLink.Description = item.Name;

@@ -157,8 +157,7 @@ namespace SafeTree.ViewModels
             // These are static and shared by every NodeGroup. Each new panel overwrites them, so
             // the latest panel's context is used.
             NodeGroup.CopyKeyCommandStatic = CopyKeyCommand;
-            // The as-cast passes null when the group's node is not a DisjunctiveNode.
-            NodeGroup.DuplicateCommandStatic = new DelegateCommand<NodeGroup>(x => _context.DuplicateTree(x.Node as DisjunctiveNode));
+            NodeGroup.DuplicateCommandStatic = new DelegateCommand<NodeGroup>(x => _context.DuplicateTree(x.Node));
 
             data.PropertyChanged       += ReceiveModelPropertyChange;
             data.Nodes.CollectionChanged  += ReceiveModelCollectionChange;
