@@ -126,10 +126,9 @@ namespace SafeTree
                         Button? btn = sender as Button;
                         DataGridRow? dgr = btn.Tag as DataGridRow;
 
-                        // The row index is used directly as an index into nodes, so the grid must
-                        // show the items in list order.
-                        int idx = dgr.GetIndex();
-                        NavToNode(nodes[idx]);
+                        // The row's own item is used, so a sorted grid still jumps to the clicked
+                        // node.
+                        NavToNode((TreeNode)dgr.Item);
                     }) {Header = "Jump"});
             dgSiblings.Columns.Add(new DataGridTextColumn() {Header = "Type", Binding = new Binding("NodeType")});
             dgSiblings.Columns.Add(new DataGridTextColumn() { Header = "Fit", Binding = new Binding("Fit") });
@@ -164,10 +163,9 @@ namespace SafeTree
                         Button? btn = sender as Button;
                         DataGridRow? dgr = btn.Tag as DataGridRow;
 
-                        int idx = dgr.GetIndex();
-                        // node is the one captured when the grid was built, which is still the
-                        // current node.
-                        NavToNode(node.Children[idx]);
+                        // The row's own item is one of node.Children, in whatever order the grid
+                        // is sorted.
+                        NavToNode((TreeNode)dgr.Item);
                     }) {Header = "Jump"});
             // The combo offers every NodeTypeEnum value and writes the choice back to NodeType.
             dgChildren.Columns.Add(new DataGridComboBoxColumn()
@@ -183,8 +181,8 @@ namespace SafeTree
             MenuItem item = new MenuItem() { Header = "Add" };
             item.Click += (object s, RoutedEventArgs a) =>
             {
-                // Tree and grid source are updated separately and in the same order, keeping row
-                // indexes aligned with node.Children for the Jump button.
+                // Tree and grid source are updated separately and in the same order, keeping the
+                // grid in step with node.Children.
                 node.AddChild("New node", TreeNode.NodeTypeEnum.EndPoint);
                 source.Add(node.Children.Last());
             };

@@ -505,9 +505,10 @@ namespace SafeTree
 
         private void DisplayTree(NodeBase? node)
         {
-            // The handlers are removed from the old current tree before the new one is arranged
-            // and subscribed. This avoids a double subscription when the same tree is shown again.
-            _appData.CurrentTree.Traverse(current =>
+            // The handlers are removed from the tree shown so far, whose root the last arrange put
+            // at [0][0], before the new one is arranged and subscribed. This avoids a double
+            // subscription when the same tree is shown again.
+            _visualNodes[0][0].Node!.Traverse(current =>
             {
                 current.CollectionChanged -= Tree_CollectionChanged!;
                 current.PropertyChanged -= Tree_PropertyChanged!;
@@ -687,8 +688,8 @@ namespace SafeTree
                     });
                     vmEndpoint.ViewCommand = new(_ =>
                     {
-                        // The link is cast with "as", so a link that is not a NodeBase sets
-                        // CurrentTree to null.
+                        // The view button is enabled only while a tree is linked, so the link is a
+                        // NodeBase here.
                         _appData.CurrentTree = x.Link as NodeBase;
                         _appData.SelectedNode = _appData.CurrentTree;
                     });
@@ -857,10 +858,14 @@ namespace SafeTree
                 bool error = false;
 
                 // A return inside this lambda leaves only the current node's callback. The error
-                // flag carries the failure out so that the outer loop can stop and printing is
-                // abandoned.
+                // flag makes the remaining callbacks return at once, and carries the failure out so
+                // that the outer loop can stop and printing is abandoned.
                 list.Traverse(item =>
                 {
+                    if (error)
+                    {
+                        return;
+                    }
                     var c = new PageContent();
                     var f = new FixedPage();
 
@@ -930,9 +935,10 @@ namespace SafeTree
             int height = (int)((double)pageHeight * dpi / 96);
             var imageInfo = new SKImageInfo(width, height, SKImageInfo.PlatformColorType, SKAlphaType.Opaque);
             var writableBitmap = new WriteableBitmap(width, height, dpi, dpi, PixelFormats.Pbgra32, null);
-            // Skia draws straight into the bitmap's back buffer, and the surface is disposed when
+            // Skia draws straight into the locked back buffer, and the surface is disposed when
             // the method returns. The buffer stride from the bitmap must be used, because the row
             // pitch can be larger than width * 4.
+            writableBitmap.Lock();
             using var surface = SKSurface.Create(imageInfo, writableBitmap.BackBuffer, writableBitmap.BackBufferStride);
             var canvas = surface.Canvas;
 
@@ -945,6 +951,10 @@ namespace SafeTree
             var trans = _treePainter.GetNormalization(size, visualNodes);
 
             _treePainter.DrawCanvas(canvas, visualNodes, trans);
+            // Marking the whole bitmap dirty before unlocking copies the drawing to the front
+            // buffer.
+            writableBitmap.AddDirtyRect(new Int32Rect(0, 0, width, height));
+            writableBitmap.Unlock();
 
             return writableBitmap;
         }

@@ -67,7 +67,7 @@ namespace SafeTree
             }
         }
 
-        private int _headerWidth;
+        private int _headerWidth = 300;
         public int HeaderWidth
         {
             get { return _headerWidth; }
@@ -175,7 +175,7 @@ namespace SafeTree
             }
         }
 
-        private int _notesWidth;
+        private int _notesWidth = 199;
         public int NotesWidth
         {
             get { return _notesWidth; }
@@ -190,7 +190,7 @@ namespace SafeTree
             }
         }
 
-        private Visibility visibility;
+        private Visibility visibility = Visibility.Collapsed;
         public Visibility NotesVisibility
         {
             get { return visibility; }

@@ -1,4 +1,6 @@
+using System.Reflection;
 using SafeTree.Graph;
+using SafeTree.GraphStandalone;
 using SafeTree.Models;
 using SkiaSharp;
 
@@ -91,5 +93,10 @@ public class GraphTests
 
         Assert.Equal(new[] { "alpha beta", "gamma delta" }, lines.Select(line => line.str));
         Assert.Equal("alpha  ...", Assert.Single(cut).str);
+
+        // The prototype keeps a word longer than the line whole, also after the first line.
+        var standalone = typeof(StandaloneDiagrammer).GetMethod("GetLinesMonospaced", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var wrapped = (string[])standalone.Invoke(null, ["alpha beta gammadeltaepsilon", SKRect.Create(width, 100), paint, 10f])!;
+        Assert.Equal(new[] { "alpha beta", "gammadeltaepsilon" }, wrapped);
     }
 }

@@ -28,6 +28,13 @@ public class NodeEditingTests
 
         Assert.True(end.Disabled);
         Assert.Equal(0, root.Fit);
+
+        // A panel that was given no delete command still follows the node and writes back.
+        var bare = new EndPointNodeInfoViewModel(data, end);
+        data.SetNodeDescription(end, "Pump leaks");
+        bare.Description = "Pump stops";
+
+        Assert.Equal("Pump stops", end.Description);
     }
 
     [Fact]
@@ -87,6 +94,20 @@ public class NodeEditingTests
     }
 
     [Fact]
+    public void NavigatorRowsPassOnNodeChangesAsThemselves()
+    {
+        var node = new TreeNode("Pump", TreeNode.NodeTypeEnum.EndPoint, null, 0, "");
+        var row = new NodeInfoModel(node);
+        object sender = null;
+        row.PropertyChanged += (s, e) => sender = s;
+
+        node.Name = "Valve";
+
+        Assert.Same(row, sender);
+        Assert.Equal("Valve", row.Name);
+    }
+
+    [Fact]
     public void AddChildNodeGivesTheNeutralValueOnlyUnderOrAndAnd()
     {
         var data = Project.New(out var root);
@@ -124,10 +145,12 @@ public class NodeEditingTests
         Assert.Same(and, data.CurrentTree);
         Assert.Same(and, Assert.Single(data.TreeLinks).Node);
 
+        data.SetNodeDisabled(newChild, true);
         var diagnosed = data.SetNodeType(newChild, NodeTypeEnum.Diagnosed);
 
         Assert.Same(diagnosed, and.Children[0]);
         Assert.Same(diagnosed, data.SelectedNode);
+        Assert.True(diagnosed.Disabled);
     }
 
     [Fact]
@@ -171,6 +194,9 @@ public class NodeEditingTests
         Assert.Equal(3, root.Fit, 9);
 
         data.SetNodeDisabled(y, true);
+        Assert.Equal(1e5, and.Fit, 6);
+        // A mission time change recomputes every tree from its end points, with the same result.
+        data.SetMissionTime(2000);
         Assert.Equal(1e5, and.Fit, 6);
 
         data.SetNodeDisabled(and, true);

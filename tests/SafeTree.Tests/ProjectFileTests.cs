@@ -15,10 +15,10 @@ public class ProjectFileTests
     /// <summary>
     /// Reads an FMEA export the way MainWindow2.miImportFmea_Click does.
     /// </summary>
-    private static Dictionary<int, FmeaItemModel> ReadFmea(string csv)
+    private static Dictionary<int, FmeaItemModel> ReadFmea(string csv, CultureInfo culture = null)
     {
         var items = new Dictionary<int, FmeaItemModel>();
-        var config = new CsvConfiguration(CultureInfo.InvariantCulture) { Delimiter = ";" };
+        var config = new CsvConfiguration(culture ?? CultureInfo.InvariantCulture) { Delimiter = ";" };
         using var reader = new StringReader(csv);
         using var index = new CsvReader(reader, config, false);
         var fconverter = new FlexibleDoubleConverter();
@@ -56,6 +56,13 @@ public class ProjectFileTests
         Assert.Equal(10, sink.Fit, 9);
         Assert.Equal(11, root.Fit, 9);
         Assert.Equal(new[] { ("Pump Mk2", 1) }, data.SortedFmeaNameIdPair);
+
+        // A reader whose culture writes decimals with a comma reads both marks too.
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        comma.NumberFormat.NumberGroupSeparator = ".";
+        var item = ReadFmea("Id;Name;ModeRatio;ItemFit\n1;Pump;0,5;40.5\n", comma)[1];
+        Assert.Equal((0.5, 40.5), (item.ModeRatio, item.BaseFit));
     }
 
     [Fact]

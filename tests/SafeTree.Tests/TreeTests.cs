@@ -45,6 +45,12 @@ public class TreeTests
 
         Assert.Equal(9, end.Fit, 9);
         Assert.Equal(9, main.Fit, 9);
+
+        // Removing the linked tree leaves the link, and viewing it shows a tree that is in no group.
+        data.RemoveTree(sub);
+        data.CurrentTree = sub;
+        data.AddChildNode(sub);
+        Assert.Null(project.CurrentGroup);
     }
 
     [Fact]
@@ -59,6 +65,8 @@ public class TreeTests
         otherPanel.LinkString = sub.Key;
         var panel = Project.EndPointPanel(data, end);
         panel.EndType = EndPointTypeEnum.LinkedTree;
+        // Nothing is linked yet, so there is no tree to view.
+        Assert.False(panel.IsViewButtonEnabled);
 
         var cases = new Dictionary<string, string>
         {
@@ -75,6 +83,17 @@ public class TreeTests
             Assert.False(panel.IsViewButtonEnabled);
             Assert.Null(end.Link);
         }
+
+        // The sub tree may not link back to the main tree, which links to it.
+        data.CurrentTree = sub;
+        var subEnd = (EndPointNode)sub.Children[0];
+        var subPanel = Project.EndPointPanel(data, subEnd);
+        subPanel.EndType = EndPointTypeEnum.LinkedTree;
+        subPanel.LinkString = main.Key;
+
+        Assert.Equal("Circular reference - the tree links back to this tree", Assert.Single(subPanel.GetErrors(nameof(subPanel.LinkString)).Cast<string>()));
+        Assert.Null(subEnd.Link);
+        Assert.Same(sub, Assert.Single(Assert.Single(data.TreeLinks).Children).Node);
     }
 
     [Fact]
@@ -179,5 +198,11 @@ public class TreeTests
         Assert.Equal("Cooling", sub.Key);
         Assert.StartsWith("<=> Cooling", end.Description);
         Assert.Same(main, data.Nodes[main.Key]);
+
+        // Renaming another tree leaves the panel's key alone.
+        data.SetNodeKey(main, "Plant");
+
+        Assert.Equal("Cooling", project.Key);
+        Assert.Null(project.GetErrors(nameof(project.Key)));
     }
 }

@@ -157,10 +157,11 @@ namespace SafeTree.GraphStandalone
                         }
                         else
                         {
-                            // Searching backwards from maxPos keeps whole words. With no space at
-                            // all, the rest of the line is kept whole and may overflow the width.
+                            // Searching backwards from maxPos keeps whole words. With no space
+                            // after the current start, the rest of the line is kept whole and may
+                            // overflow the width.
                             idx = line.LastIndexOf(' ', maxPos);
-                            if (idx == -1)
+                            if (idx < currOffsetIndex)
                             {
                                 linesNew.Add(line.Substring(currOffsetIndex));
                                 break;
@@ -260,7 +261,7 @@ namespace SafeTree.GraphStandalone
             // Fits the width first. If the height would then overflow, it fits the height instead.
             // For example, a tree spanning 1000 wide gives (1024 - 8) / (1000 + 180) ≈ 0.86.
             var scale = (1024 - 4 * 2) / (marginRight + blockWidth - marginLeft);
-            if (scale * (marginBottom + blockHeight - marginTop) > 1024 + 4 * 2)
+            if (scale * (marginBottom + blockHeight - marginTop) > 1024 - 4 * 2)
             {
                 scale = (1024 - 4 * 2) / (marginBottom + blockHeight - marginTop);
             }

@@ -38,12 +38,11 @@ namespace SafeTree.Infrastructure
 
         public override object? ConvertFromString(string? text, IReaderRow row, MemberMapData memberMapData)
         {
-            var culture = memberMapData.TypeConverterOptions.CultureInfo ?? CultureInfo.InvariantCulture;
-
             // Commas become dots before parsing, so "1,5" reads as 1.5 under the invariant
-            // culture; Float permits sign, exponent and surrounding spaces but no thousands
-            // separators. Text that still fails goes to the default conversion.
-            if(double.TryParse(text.Replace(',', '.'), NumberStyles.Float, culture, out var val))
+            // culture, whatever culture the reader has; Float permits sign, exponent and
+            // surrounding spaces but no thousands separators. Text that still fails goes to the
+            // default conversion.
+            if(double.TryParse(text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var val))
                 return val;
 
             return base.ConvertFromString(text, row, memberMapData);

@@ -809,9 +809,10 @@ public class AppDataModel : INotifyPropertyChanged {
 
     public bool IsCircularReference(EndPointNode source, NodeBase target) {
         // Follows LinkedTree endpoints downward from target. The result is true when a target key
-        // is already in keys, which starts with source's key and collects every tree visited.
+        // is already in keys, which starts with the key of source's tree and collects every tree
+        // visited.
         var keys = new HashSet<string>();
-        keys.Add(source.Key);
+        keys.Add(source.FindTop().Key);
         // Not expected to produce too much performance issue
         // Rough worst case estimate for N links: N-1 + N-2 + ... + 1 = (N^2 - N)/2 => N^2
         bool isCircularReference = false;

@@ -47,14 +47,15 @@ namespace SafeTree.Models
 
         /// <summary>
         /// Recomputes the whole subtree first. Example: children 2e-3 and 5e-4 give 1e-6; with no
-        /// children the product stays 1.0.
+        /// children the product stays 1.0. Disabled children count as 1.0, as in ComputeLambda.
         /// </summary>
         public override double ComputeLambdaRecursive(TreeContextModel context)
         {
             var totalLambda = 1.0;
             foreach(var child in _children)
             {
-                totalLambda *= child.ComputeLambdaRecursive(context);
+                var childLambda = child.ComputeLambdaRecursive(context);
+                totalLambda *= child.Disabled ? 1.0 : childLambda;
             }
             // Lambda keeps the product even when disabled; only the returned value is zeroed.
             Lambda = totalLambda;

@@ -215,6 +215,8 @@ namespace SafeTree.Models
             _lambda = node.Lambda;
             _description = node.Description;
             _key = node.Key;
+
+            _disabled = node.Disabled;
         }
 
         /// <summary>

@@ -39,8 +39,8 @@ namespace SafeTree.Models
 
         private void Node_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // Forwards with the node as sender, not this model.
-            PropertyChanged?.Invoke(sender, e);
+            // Forwards with this model as sender, so listeners on the model find it.
+            PropertyChanged?.Invoke(this, e);
         }
     }
 }

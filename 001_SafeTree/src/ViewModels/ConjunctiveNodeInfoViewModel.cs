@@ -170,11 +170,11 @@ namespace SafeTree.ViewModels
 
         private void ReceiveModelCollectionChange(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
-            // Adding or removing children can change whether the node may be deleted.
-            // DeleteNodeCommand must be set before the node raises any event.
+            // Adding or removing children can change whether the node may be deleted. Without a
+            // DeleteNodeCommand there is nothing to re-query.
             _isModelUpdate = true;
             RaisePropChanged("IsDeleteEnabled");
-            DeleteNodeCommand.RaiseCanExecuteChanged();
+            DeleteNodeCommand?.RaiseCanExecuteChanged();
             _isModelUpdate = false;
         }
 
@@ -201,7 +201,7 @@ namespace SafeTree.ViewModels
                     Disabled = m.Disabled;
                     break;
             }
-            DeleteNodeCommand.RaiseCanExecuteChanged();
+            DeleteNodeCommand?.RaiseCanExecuteChanged();
             _isModelUpdate = false;
         }
 
@@ -254,19 +254,11 @@ namespace SafeTree.ViewModels
         }
 
         /// <summary>
-        /// Messages are appended, so repeated invalid edits add entries until ClearErrors removes
-        /// the whole list.
+        /// The new message replaces any earlier one, so only the current error is listed.
         /// </summary>
         protected void AddError(string propertyName, string error)
         {
-            if (_errors.ContainsKey(propertyName))
-            {
-                _errors[propertyName].Add(error);
-            }
-            else
-            {
-                _errors.Add(propertyName, new List<string> { error });
-            }
+            _errors[propertyName] = new List<string> { error };
             ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(propertyName));
         }
         /// <summary>

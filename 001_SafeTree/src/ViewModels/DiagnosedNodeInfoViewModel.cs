@@ -210,9 +210,8 @@ namespace SafeTree.ViewModels
                     Coverage = m.DiagnosticCoverage * 100;
                     break;
             }
-            // This is raised after every model change, so DeleteNodeCommand must be set before the
-            // node raises any event.
-            DeleteNodeCommand.RaiseCanExecuteChanged();
+            // This is raised after every model change, when a DeleteNodeCommand has been assigned.
+            DeleteNodeCommand?.RaiseCanExecuteChanged();
             _isModelUpdate = false;
         }
 
@@ -265,19 +264,11 @@ namespace SafeTree.ViewModels
         }
 
         /// <summary>
-        /// Messages are appended, so repeated invalid edits add entries until ClearErrors removes
-        /// the whole list.
+        /// The new message replaces any earlier one, so only the current error is listed.
         /// </summary>
         protected void AddError(string propertyName, string error)
         {
-            if(_errors.ContainsKey(propertyName))
-            {
-                _errors[propertyName].Add(error);
-            }
-            else
-            {
-                _errors.Add(propertyName, new List<string> { error });
-            }
+            _errors[propertyName] = new List<string> { error };
             ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(propertyName));
         }
         /// <summary>

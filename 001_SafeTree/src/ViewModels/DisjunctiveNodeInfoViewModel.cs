@@ -167,14 +167,14 @@ namespace SafeTree.ViewModels
         }
 
         /// <summary>
-        /// A change in the child collection can change whether the node may be deleted.
-        /// DeleteNodeCommand must be assigned before the node raises any event.
+        /// A change in the child collection can change whether the node may be deleted. Without
+        /// a DeleteNodeCommand there is nothing to re-query.
         /// </summary>
         private void ReceiveModelCollectionChange(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
             _isModelUpdate = true;
             RaisePropChanged("IsDeleteEnabled");
-            DeleteNodeCommand.RaiseCanExecuteChanged();
+            DeleteNodeCommand?.RaiseCanExecuteChanged();
             _isModelUpdate = false;
         }
         private void ReceiveModelPropertyChange(object sender, PropertyChangedEventArgs e)
@@ -200,7 +200,7 @@ namespace SafeTree.ViewModels
                     Disabled = m.Disabled;
                     break;
             }
-            DeleteNodeCommand.RaiseCanExecuteChanged();
+            DeleteNodeCommand?.RaiseCanExecuteChanged();
             _isModelUpdate = false;
         }
 
@@ -256,18 +256,11 @@ namespace SafeTree.ViewModels
         }
 
         /// <summary>
-        /// Messages accumulate on repeated invalid edits until ClearErrors drops the whole list.
+        /// The new message replaces any earlier one, so only the current error is listed.
         /// </summary>
         protected void AddError(string propertyName, string error)
         {
-            if (_errors.ContainsKey(propertyName))
-            {
-                _errors[propertyName].Add(error);
-            }
-            else
-            {
-                _errors.Add(propertyName, new List<string> { error });
-            }
+            _errors[propertyName] = new List<string> { error };
             ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(propertyName));
         }
         protected void ClearErrors(string propertyName)

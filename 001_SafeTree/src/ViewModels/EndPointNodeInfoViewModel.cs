@@ -183,8 +183,9 @@ namespace SafeTree.ViewModels
 				if (_linkString?.Equals(value) ?? false)
 					return;
                 
-                // Checks run in order: the key exists, it is not the current tree, and no other
-                // link uses it. Only the first failure is recorded.
+                // Checks run in order: the key exists, it is not the current tree, no other link
+                // uses it, and the tree does not link back to this one. Only the first failure is
+                // recorded.
                 if (!string.IsNullOrEmpty(value))
                 {
                     if (!_context.KeyExists(value))
@@ -193,6 +194,8 @@ namespace SafeTree.ViewModels
                         AddError(nameof(LinkString), "Key cannot reference current tree");
                     else if (!_context.IsValidLink(Node, value))
                         AddError(nameof(LinkString), "The key is already referenced - trees must be uniquely linked");
+                    else if (_context.IsCircularReference(Node, _context.Nodes[value]))
+                        AddError(nameof(LinkString), "Circular reference - the tree links back to this tree");
                     else
                         ClearErrors(nameof(LinkString));
                 }
@@ -219,9 +222,10 @@ namespace SafeTree.ViewModels
 		public DelegateCommand DeleteNodeCommand { get; set; }
         public bool IsDescriptionEditable { get => EndType != EndPointNode.EndPointTypeEnum.LinkedTree && EndType != EndPointNode.EndPointTypeEnum.FmeaSink; }
         /// <summary>
-        /// GetErrors returns null when a property has no errors, so null means valid.
+        /// GetErrors returns null when a property has no errors, so null means valid. A view needs a
+        /// linked tree.
         /// </summary>
-        public bool IsViewButtonEnabled => IsLinkEnabled && GetErrors(nameof(LinkString)) == null;
+        public bool IsViewButtonEnabled => IsLinkEnabled && Link != null && GetErrors(nameof(LinkString)) == null;
         public DelegateCommand<NodeBase.NodeTypeEnum> ChangeTypeCommand { get; set; }
         public DelegateCommand ViewCommand { get; set; }
 
@@ -362,8 +366,8 @@ namespace SafeTree.ViewModels
                     break;
             }
             // Delete availability is re-queried after every node property change, whatever the
-            // property.
-            DeleteNodeCommand.RaiseCanExecuteChanged();
+            // property, when a delete command has been assigned.
+            DeleteNodeCommand?.RaiseCanExecuteChanged();
             
             _isModelUpdate = false;
         }
@@ -452,15 +456,11 @@ namespace SafeTree.ViewModels
         }
 
         /// <summary>
-        /// Appends rather than replaces, so messages build up until ClearErrors runs. For example,
-        /// "cannot be empty" and then "already exists" are both listed.
+        /// The new message replaces any earlier one, so only the current error is listed.
         /// </summary>
         protected void AddError(string propertyName, string error)
         {
-            if (_errors.ContainsKey(propertyName))
-                _errors[propertyName].Add(error);
-            else
-                _errors.Add(propertyName, new List<string> { error });
+            _errors[propertyName] = new List<string> { error };
             ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(propertyName));
         }
 

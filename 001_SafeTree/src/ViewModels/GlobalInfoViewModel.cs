@@ -199,8 +199,8 @@ namespace SafeTree.ViewModels
             _isModelUpdate = true;
 
             // Collection changes refresh only the current group's header, which includes the node
-            // count.
-            CurrentGroup.MaybeRaiseHeaderChanged(NodeGroup.ItemsProperty);
+            // count. A current tree in no group has no header to refresh.
+            CurrentGroup?.MaybeRaiseHeaderChanged(NodeGroup.ItemsProperty);
 
             _isModelUpdate = false;
         }
@@ -214,7 +214,7 @@ namespace SafeTree.ViewModels
                 // Only the first group showing this node gets a header refresh.
                 FindGroup(x => ReferenceEquals(x.Node, node))?.MaybeRaiseHeaderChanged(e.PropertyName);
                 
-                if (e.PropertyName == nameof(NodeBase.Key))
+                if (e.PropertyName == nameof(NodeBase.Key) && ReferenceEquals(node, CurrentTree))
                     Key = node.Key;
             }
 
@@ -289,10 +289,7 @@ namespace SafeTree.ViewModels
 
         protected void AddError(string propertyName, string error)
         {
-            if (_errors.ContainsKey(propertyName))
-                _errors[propertyName].Add(error);
-            else
-                _errors.Add(propertyName, new List<string> { error });
+            _errors[propertyName] = new List<string> { error };
             ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(propertyName));
         }
 
