@@ -67,10 +67,10 @@ namespace SafeTree.Graph
 
             foreach (var child in node.Children)
             {
-                VisualNode<T> child1 = new VisualNode<T>();
+                VisualNode<T> visualChild = new VisualNode<T>();
                 // The cast requires every descendant of the root to be a T.
-                child1.Node = (T)child;
-                child1.Level = nextLvl;
+                visualChild.Node = (T)child;
+                visualChild.Level = nextLvl;
 
                 // X centres the children under the parent, one 200-wide slot per child, the same
                 // as in the standalone layout. Left, top and size all go into one rectangle.
@@ -81,10 +81,10 @@ namespace SafeTree.Graph
                     BlockHeight
                     );
 
-                child1.Bounds = childBounds;
-                child1.Up = visualNode;
+                visualChild.Bounds = childBounds;
+                visualChild.Up = visualNode;
 
-                visualNodes[nextLvl].Add(child1);
+                visualNodes[nextLvl].Add(visualChild);
                 childrenAdded++;
             }
             
@@ -111,22 +111,21 @@ namespace SafeTree.Graph
             // right. The shift halves at branching levels.
             if (childrenAdded + 1 <= newNodes.Count)
             {
-                var lastChild = newNodes[newNodes.Count - childrenAdded];
-                var lastChildLeft = newNodes[newNodes.Count - childrenAdded - 1];
-                var distLastChildNodes = lastChild.X - lastChildLeft.X;
+                var firstNewChild = newNodes[newNodes.Count - childrenAdded];
+                var leftNeighbour = newNodes[newNodes.Count - childrenAdded - 1];
+                var distance = firstNewChild.X - leftNeighbour.X;
 
-                if (distLastChildNodes < BlockWidth + HorizontalSpacing)
+                if (distance < BlockWidth + HorizontalSpacing)
                 {
-                    var toMove = BlockWidth + HorizontalSpacing - distLastChildNodes;
+                    var toMove = BlockWidth + HorizontalSpacing - distance;
 
-                    var lastChildren = newNodes;
-                    for (var i = newNodes.Count - childrenAdded; i < lastChildren.Count; i++)
+                    for (var i = newNodes.Count - childrenAdded; i < newNodes.Count; i++)
                     {
                         // SKRect is a struct, so it is copied out, offset, and written back.
                         // Offsetting the property directly would change only a temporary copy.
-                        var bounds = lastChildren[i].Bounds;
+                        var bounds = newNodes[i].Bounds;
                         bounds.Offset(toMove, 0);
-                        lastChildren[i].Bounds = bounds;
+                        newNodes[i].Bounds = bounds;
                     }
 
                     var parent = newNodes.Last().Up;

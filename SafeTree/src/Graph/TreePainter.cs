@@ -51,7 +51,7 @@ namespace SafeTree.Graph
         public float VerticalSpacing { get; set; } = 50;
         public float CanvasPaddingX { get; set; } = 4;
         public float CanvasPaddingY { get; set; } = 4;
-        private const float _selectionPaddding = 4;
+        private const float _selectionPadding = 4;
 
 
         public TreePainter()
@@ -86,13 +86,13 @@ namespace SafeTree.Graph
             // Scale that fits the full horizontal extent, including one block width and the
             // selection padding on both sides, into the canvas minus padding. E.g. canvas 800
             // wide, padding 4, nodes spanning X 0..400, block 180: (800-8)/(400+180+8) ≈ 1.347.
-            var shrinkX = (canvasSize.Width - 2 * CanvasPaddingX) / (maxX + BlockWidth - minX + _selectionPaddding * 2);
-            var shrinkY = (canvasSize.Height - 2 * CanvasPaddingY) / (maxY + BlockHeight - minY + _selectionPaddding * 2);
+            var shrinkX = (canvasSize.Width - 2 * CanvasPaddingX) / (maxX + BlockWidth - minX + _selectionPadding * 2);
+            var shrinkY = (canvasSize.Height - 2 * CanvasPaddingY) / (maxY + BlockHeight - minY + _selectionPadding * 2);
             // Start with the width-fitting scale and fall back to the height-fitting one only if
             // it would overflow vertically, so the result is the smaller of the two and the tree
             // keeps its aspect ratio.
             var shrink = shrinkX;
-            if (shrink * (maxY + BlockHeight - minY + _selectionPaddding * 2) > canvasSize.Height - CanvasPaddingY * 2)
+            if (shrink * (maxY + BlockHeight - minY + _selectionPadding * 2) > canvasSize.Height - CanvasPaddingY * 2)
             {
                 shrink = shrinkY;
             }
@@ -250,10 +250,10 @@ namespace SafeTree.Graph
                     DrawObject(node.X, node.Y, node.Node);
                     if (node.Selected)
                     {
-                        // Selection outline sits _selectionPaddding outside the block;
+                        // Selection outline sits _selectionPadding outside the block;
                         // GetNormalization reserves that margin.
-                        canvas.DrawRect(node.X - _selectionPaddding, node.Y - _selectionPaddding,
-                                        BlockWidth + _selectionPaddding * 2, BlockHeight + _selectionPaddding * 2,
+                        canvas.DrawRect(node.X - _selectionPadding, node.Y - _selectionPadding,
+                                        BlockWidth + _selectionPadding * 2, BlockHeight + _selectionPadding * 2,
                                         new SKPaint
                                         {
                                             Color = SKColors.Red,
@@ -370,11 +370,10 @@ namespace SafeTree.Graph
                     if (end >= str.Length)
                     {
                         end = str.Length;
-                        var nl = end;
                         var t = str.Substring(start, end - start);
                         var w = textPaint.MeasureText(t);
                         strings.Add((t, w));
-                        start = nl;
+                        start = end;
                     }
                     else
                     {

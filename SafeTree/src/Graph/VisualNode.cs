@@ -18,8 +18,8 @@ namespace SafeTree.Graph
         /// <summary>
         /// Position is the top-left corner of Bounds.
         /// </summary>
-        public float X => (float)Bounds.Left;
-        public float Y => (float)Bounds.Top;
+        public float X => Bounds.Left;
+        public float Y => Bounds.Top;
         public bool Selected { get; set; }
     }
 }

@@ -55,52 +55,52 @@ namespace SafeTree.GraphStandalone
 
         static TreeNode GetNewData1()
         {
-            TreeNode tree2 = new TreeNode("Event 1", TreeNode.NodeTypeEnum.Or);
-            tree2.AddChild(new TreeNode("Event 1.1", TreeNode.NodeTypeEnum.And));
-            tree2.AddChild(new TreeNode("Event 1.2", TreeNode.NodeTypeEnum.And));
-            tree2.AddChild(new TreeNode("Event 1.3", TreeNode.NodeTypeEnum.Endpoint));
+            TreeNode tree = new TreeNode("Event 1", TreeNode.NodeTypeEnum.Or);
+            tree.AddChild(new TreeNode("Event 1.1", TreeNode.NodeTypeEnum.And));
+            tree.AddChild(new TreeNode("Event 1.2", TreeNode.NodeTypeEnum.And));
+            tree.AddChild(new TreeNode("Event 1.3", TreeNode.NodeTypeEnum.Endpoint));
 
-            tree2.Children[0].AddChild(new TreeNode("Event 1.1.1", TreeNode.NodeTypeEnum.Endpoint));
-            tree2.Children[0].AddChild(new TreeNode("Event 1.1.2", TreeNode.NodeTypeEnum.Endpoint));
+            tree.Children[0].AddChild(new TreeNode("Event 1.1.1", TreeNode.NodeTypeEnum.Endpoint));
+            tree.Children[0].AddChild(new TreeNode("Event 1.1.2", TreeNode.NodeTypeEnum.Endpoint));
 
-            tree2.Children[1].AddChild(new TreeNode("Event 1.2.1", TreeNode.NodeTypeEnum.Endpoint));
-            return tree2;
+            tree.Children[1].AddChild(new TreeNode("Event 1.2.1", TreeNode.NodeTypeEnum.Endpoint));
+            return tree;
         }
 
         static TreeNode GetNewData2()
         {
-            TreeNode tree2 = new TreeNode("Event 1", TreeNode.NodeTypeEnum.Or);
-            tree2.AddChild(new TreeNode("Event 1.1", TreeNode.NodeTypeEnum.And));
-            tree2.AddChild(new TreeNode("Event 1.2", TreeNode.NodeTypeEnum.And));
-            tree2.AddChild(new TreeNode("Event 1.3", TreeNode.NodeTypeEnum.And));
+            TreeNode tree = new TreeNode("Event 1", TreeNode.NodeTypeEnum.Or);
+            tree.AddChild(new TreeNode("Event 1.1", TreeNode.NodeTypeEnum.And));
+            tree.AddChild(new TreeNode("Event 1.2", TreeNode.NodeTypeEnum.And));
+            tree.AddChild(new TreeNode("Event 1.3", TreeNode.NodeTypeEnum.And));
 
-            tree2.Children[0].AddChild(new TreeNode("Event 1.1.1", TreeNode.NodeTypeEnum.And));
-            tree2.Children[0].AddChild(new TreeNode("Event 1.1.2", TreeNode.NodeTypeEnum.And));
+            tree.Children[0].AddChild(new TreeNode("Event 1.1.1", TreeNode.NodeTypeEnum.And));
+            tree.Children[0].AddChild(new TreeNode("Event 1.1.2", TreeNode.NodeTypeEnum.And));
 
-            tree2.Children[1].AddChild(new TreeNode("Event 1.2.1", TreeNode.NodeTypeEnum.And));
+            tree.Children[1].AddChild(new TreeNode("Event 1.2.1", TreeNode.NodeTypeEnum.And));
 
-            tree2.Children[2].AddChild(new TreeNode("Event 1.3.1", TreeNode.NodeTypeEnum.Endpoint));
-            tree2.Children[2].AddChild(new TreeNode("Event 1.3.2", TreeNode.NodeTypeEnum.And));
-            tree2.Children[2].AddChild(new TreeNode("Event 1.3.3", TreeNode.NodeTypeEnum.And));
+            tree.Children[2].AddChild(new TreeNode("Event 1.3.1", TreeNode.NodeTypeEnum.Endpoint));
+            tree.Children[2].AddChild(new TreeNode("Event 1.3.2", TreeNode.NodeTypeEnum.And));
+            tree.Children[2].AddChild(new TreeNode("Event 1.3.3", TreeNode.NodeTypeEnum.And));
 
 
-            TreeNode child = tree2.Children[0].Children[0];
+            TreeNode child = tree.Children[0].Children[0];
             child.AddChild(new TreeNode("Event 1.1.1.1", TreeNode.NodeTypeEnum.Endpoint));
             child.AddChild(new TreeNode("Event 1.1.1.2", TreeNode.NodeTypeEnum.Endpoint));
 
-            child = tree2.Children[0].Children[1];
+            child = tree.Children[0].Children[1];
             child.AddChild(new TreeNode("Event 1.1.2.1", TreeNode.NodeTypeEnum.Endpoint));
             child.AddChild(new TreeNode("Event 1.1.2.2", TreeNode.NodeTypeEnum.Endpoint));
 
-            tree2.Children[1].Children[0].AddChild(new TreeNode("Event 1.2.1.1", TreeNode.NodeTypeEnum.Endpoint));
+            tree.Children[1].Children[0].AddChild(new TreeNode("Event 1.2.1.1", TreeNode.NodeTypeEnum.Endpoint));
 
-            child = tree2.Children[2].Children[1];
+            child = tree.Children[2].Children[1];
             child.AddChild(new TreeNode("Event 1.3.2.1", TreeNode.NodeTypeEnum.Endpoint));
             child.AddChild(new TreeNode("Event 1.3.2.2", TreeNode.NodeTypeEnum.Endpoint));
             child.AddChild(new TreeNode("Event 1.3.2.3", TreeNode.NodeTypeEnum.Endpoint));
 
-            tree2.Children[2].Children[2].AddChild(new TreeNode("Event 1.3.3.1", TreeNode.NodeTypeEnum.Endpoint));
-            return tree2;
+            tree.Children[2].Children[2].AddChild(new TreeNode("Event 1.3.3.1", TreeNode.NodeTypeEnum.Endpoint));
+            return tree;
         }
 
         static string LoremIpsum = "Lorem ipsum dolor sit amet, consectetur adipiscing elit, sed eiusmod tempor incidunt ut labore et dolore magna aliqua. Ut enim ad minim veniam, quis nostrud exercitation ullamco laboris nisi ut aliquid ex ea commodi consequat. Quis aute iure reprehenderit in voluptate velit esse cillum dolore eu fugiat nulla pariatur. Excepteur sint obcaecat cupiditat non proident, sunt in culpa qui officia deserunt mollit anim id est laborum.";
@@ -287,11 +287,11 @@ namespace SafeTree.GraphStandalone
                 {
                     if (node.Up != null)
                     {
-                        VisualNode n1 = node.Up;
-                        float upMidX = n1.X + 180 / 2;
-                        float upMidY = n1.Y + blockHeight;
+                        VisualNode up = node.Up;
+                        float upMidX = up.X + blockWidth / 2;
+                        float upMidY = up.Y + blockHeight;
 
-                        float downMidX = node.X + 180 / 2;
+                        float downMidX = node.X + blockWidth / 2;
                         float downMidY = node.Y;
 
                         // The connector starts 37.5 inside the parent's block, from the gate
@@ -394,15 +394,15 @@ namespace SafeTree.GraphStandalone
 
                     // Probability box: 60% of the block width, centred horizontally, with its
                     // middle at the vertical middle of the band below the description.
-                    var rect1 = SKRect.Create(node.X + (eventNameRect.Width * 0.4f / 2),
+                    var probBox = SKRect.Create(node.X + (eventNameRect.Width * 0.4f / 2),
                         node.Y + eventNameRect.Height + eventDescRect.Height + rectProb.Height / 2 - eventNameRect.Height / 2,
                         (eventNameRect.Width * 0.6f),
                         eventNameRect.Height);
-                    canvas.DrawRect(rect1, new SKPaint
+                    canvas.DrawRect(probBox, new SKPaint
                     {
                         Color = SKColors.White,
                     });
-                    canvas.DrawRect(rect1, new SKPaint
+                    canvas.DrawRect(probBox, new SKPaint
                     {
                         Color = SKColors.Black,
                         IsStroke = true
@@ -415,8 +415,8 @@ namespace SafeTree.GraphStandalone
                     textPaint.MeasureText(probString, ref textRect);
                     canvas.DrawText(
                         probString,
-                        rect1.Left + (rect1.Width - textRect.Width) / 2,
-                        rect1.Top + textRect.Height + (rect1.Height - textRect.Height) / 2 - 1,
+                        probBox.Left + (probBox.Width - textRect.Width) / 2,
+                        probBox.Top + textRect.Height + (probBox.Height - textRect.Height) / 2 - 1,
                         textPaint);
 
                 }
@@ -472,23 +472,23 @@ namespace SafeTree.GraphStandalone
 
             foreach (var child in node.Children)
             {
-                VisualNode child1 = new VisualNode();
-                child1.Node = child;
-                child1.Level = nextLvl;
+                VisualNode visualChild = new VisualNode();
+                visualChild.Node = child;
+                visualChild.Level = nextLvl;
                 // Centres the row of children under the parent's centre. Each child is offset by
                 // the slot width of 200, and +blockWidth/2 lines up the centre of the block.
-                child1.X = visualNode.X - childrenWidths / 2 + (childrenAdded) * (blockWidth + horizontalSpacing) + blockWidth / 2;
-                child1.Y = visualNode.Y + blockHeight + verticalSpacing;
-                child1.Up = visualNode;
-                visualNodes[nextLvl].Add(child1);
+                visualChild.X = visualNode.X - childrenWidths / 2 + (childrenAdded) * (blockWidth + horizontalSpacing) + blockWidth / 2;
+                visualChild.Y = visualNode.Y + blockHeight + verticalSpacing;
+                visualChild.Up = visualNode;
+                visualNodes[nextLvl].Add(visualChild);
                 childrenAdded++;
             }
 
             if (visualNodes[nextLvl].Count > 1)
             {
-                int countVisibleConxLastLvl = visualNodes[nextLvl].Count;
+                int newCount = visualNodes[nextLvl].Count;
                 // Links the siblings just appended to each other.
-                for (int nodeVisibleIdx = countVisibleConxLastLvl - childrenAdded; nodeVisibleIdx < (countVisibleConxLastLvl) - 1; nodeVisibleIdx++)
+                for (int nodeVisibleIdx = newCount - childrenAdded; nodeVisibleIdx < (newCount) - 1; nodeVisibleIdx++)
                 {
                     visualNodes[nextLvl][nodeVisibleIdx].Right = visualNodes[nextLvl][nodeVisibleIdx + 1];
                     visualNodes[nextLvl][nodeVisibleIdx + 1].Left = visualNodes[nextLvl][nodeVisibleIdx];
@@ -496,10 +496,10 @@ namespace SafeTree.GraphStandalone
 
                 // If the row already held nodes from earlier parents, the first new child is also
                 // linked to the previous node. This makes Right a chain across the whole row.
-                if (countVisibleConxLastLvl != childrenAdded)
+                if (newCount != childrenAdded)
                 {
-                    visualNodes[nextLvl][countVisibleConxLastLvl - childrenAdded - 1].Right = visualNodes[nextLvl][countVisibleConxLastLvl - childrenAdded];
-                    visualNodes[nextLvl][countVisibleConxLastLvl - childrenAdded].Left = visualNodes[nextLvl][countVisibleConxLastLvl - childrenAdded - 1];
+                    visualNodes[nextLvl][newCount - childrenAdded - 1].Right = visualNodes[nextLvl][newCount - childrenAdded];
+                    visualNodes[nextLvl][newCount - childrenAdded].Left = visualNodes[nextLvl][newCount - childrenAdded - 1];
                 }
             }
 
@@ -511,18 +511,17 @@ namespace SafeTree.GraphStandalone
             // shortfall.
             if (childrenAdded + 1 <= currLvlNodes.Count)
             {
-                var lastChild = currLvlNodes[currLvlNodes.Count - childrenAdded];
-                var lastChildLeft = currLvlNodes[currLvlNodes.Count - childrenAdded - 1];
-                var distLastChildNodes = lastChild.X - lastChildLeft.X;
+                var firstNewChild = currLvlNodes[currLvlNodes.Count - childrenAdded];
+                var leftNeighbour = currLvlNodes[currLvlNodes.Count - childrenAdded - 1];
+                var distance = firstNewChild.X - leftNeighbour.X;
 
-                if (distLastChildNodes < blockWidth + horizontalSpacing)
+                if (distance < blockWidth + horizontalSpacing)
                 {
-                    var toMove = blockWidth + horizontalSpacing - distLastChildNodes;
+                    var toMove = blockWidth + horizontalSpacing - distance;
 
-                    var lastChildren = currLvlNodes;
-                    for (var i = currLvlNodes.Count - childrenAdded; i < lastChildren.Count; i++)
+                    for (var i = currLvlNodes.Count - childrenAdded; i < currLvlNodes.Count; i++)
                     {
-                        lastChildren[i].X += toMove;
+                        currLvlNodes[i].X += toMove;
                     }
 
                     // Walks up the ancestors and also shifts each one together with everything to
