@@ -219,8 +219,8 @@ public class AppDataModel : INotifyPropertyChanged {
         var dupl = node.CloneDownward();
         dupl.Traverse(x => {
             // Remove links
-            if (x is EndPointNode { Link: not null } dend) {
-                dend.Link = null;
+            if (x is EndPointNode { Link: not null } endPoint) {
+                endPoint.Link = null;
             }
             // Rename keys
             string key = $"{x.Key}*";
@@ -303,7 +303,7 @@ public class AppDataModel : INotifyPropertyChanged {
 
     public void SetEndPointFmeaItemId(EndPointNode node, int id) {
         // -1 means no item. An id that is not in FmeaItems is ignored, and the previous id stays.
-        if (id == -1) {
+        if (id == EndPointNode.SourceId_NoId) {
             // none selected
             node.FmeaSourceId = id;
         } else if (FmeaItems.TryGetValue(id, out var item)) {
@@ -527,7 +527,7 @@ public class AppDataModel : INotifyPropertyChanged {
     /// </summary>
     private void UpdateFmeaItems() {
         // Update FMEA links
-        var fmeaLinks = Nodes.Values.Where(n => n is EndPointNode dn && dn.EndType == EndPointNode.EndPointTypeEnum.FmeaSink && dn.FmeaSourceId != -1).Cast<EndPointNode>();
+        var fmeaLinks = Nodes.Values.Where(n => n is EndPointNode dn && dn.EndType == EndPointNode.EndPointTypeEnum.FmeaSink && dn.FmeaSourceId != EndPointNode.SourceId_NoId).Cast<EndPointNode>();
         // Only FMEA sinks are refreshed; other endpoints keep their id. Ids no longer in FmeaItems
         // keep their last description and fit.
         foreach (var fmeaLink in fmeaLinks) {
@@ -652,7 +652,7 @@ public class AppDataModel : INotifyPropertyChanged {
         List<(NodeBase start, NodeBase turnpoint)> circularReferences = [];
         NodeBase start;
         var result = trees.Select(x => {
-            var y = new TreeLinkNode {
+            var rootLink = new TreeLinkNode {
                 Parent = null,
                 Node = x
             };
@@ -684,11 +684,11 @@ public class AppDataModel : INotifyPropertyChanged {
                     targetNode.Traverse<TreeLinkNode>(AddLinkedTrees, childLink);
                 }
             }
-            x.Traverse<TreeLinkNode>(AddLinkedTrees, y);
+            x.Traverse<TreeLinkNode>(AddLinkedTrees, rootLink);
             if (isCircularReference) {
                 circularReferences.Add((start, turnpoint));
             }
-            return y;
+            return rootLink;
         }).ToList();
         return (result, circularReferences);
     }
@@ -731,11 +731,11 @@ public class AppDataModel : INotifyPropertyChanged {
         }
 
         // A top of pyramid is a root that holds links but is not itself linked to.
-        var tops2 = tops.Where(x => !linkedSet.Contains(nodes[x.Key])).ToArray();
+        var pyramidTops = tops.Where(x => !linkedSet.Contains(nodes[x.Key])).ToArray();
 
         var result = new List<TreeLinkNode>();
         // For each top-of-pyramid node, construct the link hierarchy downward
-        foreach (var top in tops2) {
+        foreach (var top in pyramidTops) {
             var toplink = new TreeLinkNode {
                 Node = nodes[top.Key]
             };
@@ -743,8 +743,8 @@ public class AppDataModel : INotifyPropertyChanged {
             AddDownwardLinks(toplink);
         }
         // Roots that neither link nor are linked become single entries; a free root with links
-        // already came in through tops2. Pyramid tops come first in the result, and index 0 picks
-        // the default tree.
+        // already came in through pyramidTops. Pyramid tops come first in the result, and index 0
+        // picks the default tree.
         foreach (var node in freeRootNodes) {
             if (!tops.ContainsKey(node.Key)) {
                 result.Add(new TreeLinkNode {
@@ -817,19 +817,19 @@ public class AppDataModel : INotifyPropertyChanged {
         // Rough worst case estimate for N links: N-1 + N-2 + ... + 1 = (N^2 - N)/2 => N^2
         bool isCircularReference = false;
         void CheckLinks(NodeBase node) {
-            if (node is EndPointNode { EndType: EndPointNode.EndPointTypeEnum.LinkedTree } y) {
-                var ep = y.Link as NodeBase;
-                if (ep == null) {
+            if (node is EndPointNode { EndType: EndPointNode.EndPointTypeEnum.LinkedTree } ep) {
+                var targetNode = ep.Link as NodeBase;
+                if (targetNode == null) {
                     return;
                 }
-                if (keys.Contains(ep.Key)) {
+                if (keys.Contains(targetNode.Key)) {
                     // Circular reference
                     isCircularReference = true;
                     return;
                 }
                 // Add current link key before traversing downward
-                keys.Add(ep.Key);
-                ep.Traverse(CheckLinks);
+                keys.Add(targetNode.Key);
+                targetNode.Traverse(CheckLinks);
             }
         }
         target.Traverse(CheckLinks);

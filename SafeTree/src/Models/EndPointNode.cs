@@ -45,14 +45,14 @@ namespace SafeTree.Models
         /// </summary>
         public const int SourceId_NoId = -1;
 
-        EndPointTypeEnum _nodeType;
+        EndPointTypeEnum _endType;
         [Key(8)]
         public EndPointTypeEnum EndType
         {
-            get { return this._nodeType; }
+            get { return this._endType; }
             set
             {
-                _nodeType = value;
+                _endType = value;
                 RaisePropChanged("EndType");
             }
         }
@@ -109,11 +109,11 @@ namespace SafeTree.Models
         [SerializationConstructor]
         public EndPointNode(
             int id, string name, IReadOnlyList<NodeBase> children,   double lambda, string description, string key, bool disabled,
-            string link,  EndPointTypeEnum nodeType) : base( id, name, children, lambda, description, key, disabled)
+            string link,  EndPointTypeEnum endType) : base( id, name, children, lambda, description, key, disabled)
         {
             // Right after deserialization Link holds the key string, not a node.
             this.Link = link;
-            EndType = nodeType;
+            EndType = endType;
         }
 
         /// <summary>
@@ -137,8 +137,7 @@ namespace SafeTree.Models
         {
             if (this.EndType == EndPointTypeEnum.LinkedTree && (this.Link != null))
             {
-                var linkee = this.Link as NodeBase;
-                Lambda = linkee.Lambda;
+                Lambda = (this.Link as NodeBase).Lambda;
             }
         }
 

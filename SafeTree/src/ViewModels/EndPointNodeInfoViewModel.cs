@@ -257,7 +257,7 @@ namespace SafeTree.ViewModels
 				// An out-of-range index, such as -1, maps to id -1. The change reaches the node
 				// through the SelectedFmeaItemId notification below, because only that name is
 				// written back.
-				_selectedFmeaItemId = _fmeaItemIds.ItemOrDefault(value, -1);
+				_selectedFmeaItemId = _fmeaItemIds.ItemOrDefault(value, EndPointNode.SourceId_NoId);
 				RaisePropChanged(nameof(SelectedFmeaItemIndex));
 				RaisePropChanged(nameof(SelectedFmeaItemName));
 				RaisePropChanged(nameof(SelectedFmeaItemId));
@@ -275,8 +275,8 @@ namespace SafeTree.ViewModels
 		/// </summary>
 		private void UpdateFmeaItems()
 		{
-            FmeaItemNames = _context.SortedFmeaNameIdPair.Select(x => x.Item1).ToArray();
-            _fmeaItemIds = _context.SortedFmeaNameIdPair.Select(x => x.Item2).ToArray();
+            FmeaItemNames = _context.SortedFmeaNameIdPair.Select(x => x.Name).ToArray();
+            _fmeaItemIds = _context.SortedFmeaNameIdPair.Select(x => x.Id).ToArray();
             _selectedFmeaItemId = Node.FmeaSourceId;
             // Gives -1 when the node's id is no longer in the list.
             _selectedFmeaItemIndex = Array.FindIndex(_fmeaItemIds, x => x == _selectedFmeaItemId);
@@ -302,8 +302,8 @@ namespace SafeTree.ViewModels
             // nothing is written back to the node.
             Link         = node.Link;
 
-            FmeaItemNames = _context.SortedFmeaNameIdPair.Select(x => x.Item1).ToArray();
-            _fmeaItemIds = _context.SortedFmeaNameIdPair.Select(x => x.Item2).ToArray();
+            FmeaItemNames = _context.SortedFmeaNameIdPair.Select(x => x.Name).ToArray();
+            _fmeaItemIds = _context.SortedFmeaNameIdPair.Select(x => x.Id).ToArray();
             SelectedFmeaItemId = node.FmeaSourceId;
             
             // Detach removes the first two subscriptions. Without it, the node and context keep
