@@ -126,13 +126,13 @@ namespace SafeTree
             string GetLorem() => StringHelper.CutOnSpace("Lorem ipsum dolor sit amet, consectetur adipiscing elit, sed eiusmod tempor incidunt ut labore et dolore magna aliqua. Ut enim ad minim veniam, quis nostrud exercitation ullamco laboris nisi ut aliquid ex ea commodi consequat. Quis aute iure reprehenderit in voluptate velit esse cillum dolore eu fugiat nulla pariatur. Excepteur sint obcaecat cupiditat non proident, sunt in culpa qui officia deserunt mollit anim id est laborum.", rand);
             double GetFit() => rand.Next(10000) / 1000.0;
 
-            var x1 = new DisjunctiveNode { Key = "System", Description = GetLorem(), Lambda = GetFit() };
-            DiagnosedNode x2;
-            x1.AddChild(new EndPointNode { Key = "Subsys 1", Description = GetLorem(), Lambda = GetFit() });
-            x1.AddChild(x2 = new DiagnosedNode { Key = "Subsys 2", Description = GetLorem(), Lambda = GetFit() });
-            x2.AddChild(new EndPointNode { Key = "Subsys 2.1", Description = GetLorem(), Lambda = GetFit() });
-            x2.AddChild(new EndPointNode { Key = "Subsys 2.2", Description = GetLorem(), Lambda = GetFit() });
-            return x1;
+            var root = new DisjunctiveNode { Key = "System", Description = GetLorem(), Lambda = GetFit() };
+            DiagnosedNode diagnosed;
+            root.AddChild(new EndPointNode { Key = "Subsys 1", Description = GetLorem(), Lambda = GetFit() });
+            root.AddChild(diagnosed = new DiagnosedNode { Key = "Subsys 2", Description = GetLorem(), Lambda = GetFit() });
+            diagnosed.AddChild(new EndPointNode { Key = "Subsys 2.1", Description = GetLorem(), Lambda = GetFit() });
+            diagnosed.AddChild(new EndPointNode { Key = "Subsys 2.2", Description = GetLorem(), Lambda = GetFit() });
+            return root;
         }
 
         /// <summary>
@@ -376,9 +376,9 @@ namespace SafeTree
             {
                 foreach (var vn in list)
                 {
-                    var zoomMatrixDividedByDpiToBeRemovedLater = new SKMatrix();
-                    zoomMatrixDividedByDpiToBeRemovedLater.SetScaleTranslate(_matrix.ScaleX* _dpiFactor.X, _matrix.ScaleY* _dpiFactor.Y, _matrix.TransX* _dpiFactor.X, _matrix.TransY* _dpiFactor.Y);
-                    var newRect = zoomMatrixDividedByDpiToBeRemovedLater.MapRect(vn.Bounds);
+                    var zoomMatrix = new SKMatrix();
+                    zoomMatrix.SetScaleTranslate(_matrix.ScaleX* _dpiFactor.X, _matrix.ScaleY* _dpiFactor.Y, _matrix.TransX* _dpiFactor.X, _matrix.TransY* _dpiFactor.Y);
+                    var newRect = zoomMatrix.MapRect(vn.Bounds);
                     regions.Add((vn, newRect));
                 }
             }
@@ -430,8 +430,7 @@ namespace SafeTree
             var canvas = e.Surface.Canvas;
             var size = e.Info.Size;
             var center = new SKPoint { X = size.Width / 2f, Y = size.Height / 2f };
-            bool inverted = canvas.TotalMatrix.TryInvert(out var inverse);
-            if (inverted)
+            if (canvas.TotalMatrix.TryInvert(out var inverse))
             {
                 center = inverse.MapPoint(center);
                 canvas.DrawCircle(center, inverse.MapRadius(5), new SKPaint { Color = SKColors.Orange, IsAntialias = true});
@@ -853,21 +852,21 @@ namespace SafeTree
             }
 
             int page = 1;
-            foreach (var list in _appData.TreeLinks)
+            foreach (var link in _appData.TreeLinks)
             {
                 bool error = false;
 
                 // A return inside this lambda leaves only the current node's callback. The error
                 // flag makes the remaining callbacks return at once, and carries the failure out so
                 // that the outer loop can stop and printing is abandoned.
-                list.Traverse(item =>
+                link.Traverse(item =>
                 {
                     if (error)
                     {
                         return;
                     }
-                    var c = new PageContent();
-                    var f = new FixedPage();
+                    var pageContent = new PageContent();
+                    var fixedPage = new FixedPage();
 
                     var design = new PrintDesign()
                     {
@@ -898,15 +897,15 @@ namespace SafeTree
                     // in the 1046.592 x 718.272 content area.
                     FixedPage.SetLeft(design, 37.824);
                     FixedPage.SetTop(design, 37.824);
-                    f.Width = pageWidth;
-                    f.Height = pageHeight;
-                    f.Children.Add(design);
+                    fixedPage.Width = pageWidth;
+                    fixedPage.Height = pageHeight;
+                    fixedPage.Children.Add(design);
                     var size = new Size(pageWidth, pageHeight);
-                    f.Measure(size);
-                    f.Arrange(new Rect(new Point(), size));
-                    f.UpdateLayout();
-                    ((IAddChild)c).AddChild(f);
-                    doc.Pages.Add(c);
+                    fixedPage.Measure(size);
+                    fixedPage.Arrange(new Rect(new Point(), size));
+                    fixedPage.UpdateLayout();
+                    ((IAddChild)pageContent).AddChild(fixedPage);
+                    doc.Pages.Add(pageContent);
 
                 });
                 if (error)
@@ -1002,20 +1001,20 @@ namespace SafeTree
                 {
                     Delimiter = ";",
                 };
-                using (var activityReader = new StreamReader(path))
-                using (var index = new CsvHelper.CsvReader(activityReader, config, false))
+                using (var streamReader = new StreamReader(path))
+                using (var csv = new CsvHelper.CsvReader(streamReader, config, false))
                 {
-                    var fconverter = new FlexibleDoubleConverter();
-                    index.Read();
-                    index.ReadHeader();
-                    while (index.Read())
+                    var doubleConverter = new FlexibleDoubleConverter();
+                    csv.Read();
+                    csv.ReadHeader();
+                    while (csv.Read())
                     {
                         var item = new FmeaItemModel()
                         {
-                            Id = index.GetField<int>("Id"),
-                            Name = index.GetField<string>("Name"),
-                            ModeRatio = index.GetField<double>("ModeRatio", fconverter),
-                            BaseFit = index.GetField<double>("ItemFit", fconverter),
+                            Id = csv.GetField<int>("Id"),
+                            Name = csv.GetField<string>("Name"),
+                            ModeRatio = csv.GetField<double>("ModeRatio", doubleConverter),
+                            BaseFit = csv.GetField<double>("ItemFit", doubleConverter),
                         };
                         newFmeaItems.Add(item.Id, item);
                     }

@@ -190,17 +190,17 @@ namespace SafeTree
             }
         }
 
-        private Visibility visibility = Visibility.Collapsed;
+        private Visibility _notesVisibility = Visibility.Collapsed;
         public Visibility NotesVisibility
         {
-            get { return visibility; }
+            get { return _notesVisibility; }
             private set
             {
-                if (visibility == value)
+                if (_notesVisibility == value)
                 {
                     return; 
                 }
-                visibility = value;
+                _notesVisibility = value;
                 RaisePropChanged("NotesVisibility");
             }
         }
