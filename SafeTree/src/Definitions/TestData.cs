@@ -38,35 +38,35 @@ namespace SafeTree.Definitions
         /// </summary>
         public static NodeBase GetNewData1()
         {
-            var data1 = new DisjunctiveNode
+            var root = new DisjunctiveNode
             {
                 Key = "Event 1"
             };
-            data1.AddChild(new DiagnosedNode
+            root.AddChild(new DiagnosedNode
             {
                 Key = "Event 1.1"
             });
-            data1.AddChild(new DiagnosedNode
+            root.AddChild(new DiagnosedNode
             {
                 Key = "Event 1.2"
             });
-            data1.AddChild(new EndPointNode
+            root.AddChild(new EndPointNode
             {
                 Key = "Event 1.3"
             });
-            data1.Children[0].AddChild(new EndPointNode
+            root.Children[0].AddChild(new EndPointNode
             {
                 Key = "Event 1.1.1"
             });
-            data1.Children[0].AddChild(new EndPointNode
+            root.Children[0].AddChild(new EndPointNode
             {
                 Key = "Event 1.1.2"
             });
-            data1.Children[1].AddChild(new EndPointNode
+            root.Children[1].AddChild(new EndPointNode
             {
                 Key = "Event 1.2.1"
             });
-            return data1;
+            return root;
         }
         /// <summary>
         /// Four levels with random descriptions and rates, so every call gives a different tree.
@@ -79,125 +79,125 @@ namespace SafeTree.Definitions
             string GetLorem() => StringHelper.CutOnSpace(LoremIpsum, rand);
             // Random rate from 0 to 9.999 in steps of 0.001.
             double GetFit() => (double)rand.Next(10_000) / 1_000;
-            var data2 = new DisjunctiveNode
+            var root = new DisjunctiveNode
             {
                 Key = "Event 1",
                 Description = GetLorem(),
                 Lambda = GetFit()
             };
-            data2.AddChild(new DiagnosedNode
+            root.AddChild(new DiagnosedNode
             {
                 Key = "Event 1.1",
                 Description = GetLorem(),
                 Lambda = GetFit()
             });
-            data2.AddChild(new DiagnosedNode
+            root.AddChild(new DiagnosedNode
             {
                 Key = "Event 1.2",
                 Description = GetLorem(),
                 Lambda = GetFit()
             });
-            data2.AddChild(new DiagnosedNode
+            root.AddChild(new DiagnosedNode
             {
                 Key = "Event 1.3",
                 Description = GetLorem(),
                 Lambda = GetFit()
             });
-            data2.Children[0].AddChild(new DiagnosedNode
+            root.Children[0].AddChild(new DiagnosedNode
             {
                 Key = "Event 1.1.1",
                 Description = GetLorem(),
                 Lambda = GetFit()
             });
-            data2.Children[0].AddChild(new DiagnosedNode
+            root.Children[0].AddChild(new DiagnosedNode
             {
                 Key = "Event 1.1.2",
                 Description = GetLorem(),
                 Lambda = GetFit()
             });
-            data2.Children[1].AddChild(new DiagnosedNode
+            root.Children[1].AddChild(new DiagnosedNode
             {
                 Key = "Event 1.2.1",
                 Description = GetLorem(),
                 Lambda = GetFit()
             });
-            data2.Children[2].AddChild(new EndPointNode
+            root.Children[2].AddChild(new EndPointNode
             {
                 Key = "Event 1.3.1",
                 Description = GetLorem(),
                 Lambda = GetFit()
             });
-            data2.Children[2].AddChild(new DiagnosedNode
+            root.Children[2].AddChild(new DiagnosedNode
             {
                 Key = "Event 1.3.2",
                 Description = GetLorem(),
                 Lambda = GetFit()
             });
-            data2.Children[2].AddChild(new DiagnosedNode
+            root.Children[2].AddChild(new DiagnosedNode
             {
                 Key = "Event 1.3.3",
                 Description = GetLorem(),
                 Lambda = GetFit()
             });
             // Children indices rely on the order of the AddChild calls above.
-            var n11x = data2.Children[0].Children[0];
-            n11x.AddChild(new EndPointNode
+            var event111 = root.Children[0].Children[0];
+            event111.AddChild(new EndPointNode
             {
                 Key = "Event 1.1.1.1",
                 Description = GetLorem(),
                 Lambda = GetFit()
             });
-            n11x.AddChild(new EndPointNode
+            event111.AddChild(new EndPointNode
             {
                 Key = "Event 1.1.1.2",
                 Description = GetLorem(),
                 Lambda = GetFit()
             });
-            var n12x = data2.Children[0].Children[1];
-            n12x.AddChild(new EndPointNode
+            var event112 = root.Children[0].Children[1];
+            event112.AddChild(new EndPointNode
             {
                 Key = "Event 1.1.2.1",
                 Description = GetLorem(),
                 Lambda = GetFit()
             });
-            n12x.AddChild(new EndPointNode
+            event112.AddChild(new EndPointNode
             {
                 Key = "Event 1.1.2.2",
                 Description = GetLorem(),
                 Lambda = GetFit()
             });
-            data2.Children[1].Children[0].AddChild(new EndPointNode
+            root.Children[1].Children[0].AddChild(new EndPointNode
             {
                 Key = "Event 1.2.1.1",
                 Description = GetLorem(),
                 Lambda = GetFit()
             });
-            var n32x = data2.Children[2].Children[1];
-            n32x.AddChild(new EndPointNode
+            var event132 = root.Children[2].Children[1];
+            event132.AddChild(new EndPointNode
             {
                 Key = "Event 1.3.2.1",
                 Description = GetLorem(),
                 Lambda = GetFit()
             });
-            n32x.AddChild(new EndPointNode
+            event132.AddChild(new EndPointNode
             {
                 Key = "Event 1.3.2.2",
                 Description = GetLorem(),
                 Lambda = GetFit()
             });
-            n32x.AddChild(new EndPointNode
+            event132.AddChild(new EndPointNode
             {
                 Key = "Event 1.3.2.3",
                 Description = GetLorem(),
                 Lambda = GetFit()
             });
-            data2.Children[2].Children[2].AddChild(new EndPointNode
+            root.Children[2].Children[2].AddChild(new EndPointNode
             {
                 Key = "Event 1.3.3.1",
                 Description = GetLorem(),
                 Lambda = GetFit()
             });
-            return data2;
+            return root;
         }
     }
 }
