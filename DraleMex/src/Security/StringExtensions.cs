@@ -49,7 +49,7 @@ namespace DraleMex.Security
                 k = box[x];
                 box[x] = box[j];
                 box[j] = k;
-                l = (int)(input[i] ^ (box[(box[x] + box[j]) % 256]));
+                l = input[i] ^ box[(box[x] + box[j]) % 256];
                 output.Append((char)l);
             }
             return output.ToString();

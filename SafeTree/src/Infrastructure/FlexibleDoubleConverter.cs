@@ -7,14 +7,14 @@ using System.Globalization;
 namespace SafeTree.Infrastructure
 {
     /// <summary>
-    /// گرفتن عدد حتی با کاما / نقطه / هر فرهنگ.
+    /// Reads a number written with a comma or a dot, whatever the culture.
     /// </summary>
     public class FlexibleDoubleConverter : DefaultTypeConverter
     {
         /// <summary>
         /// G4 keeps four significant digits, so 3.14159 is written as "3.142".
         /// </summary>
-        public string Format { get; set; } = "G4"; // می‌تونی از بیرون تغییر بدی
+        public string Format { get; set; } = "G4"; // can be changed from outside
 
         public FlexibleDoubleConverter() { }
 
