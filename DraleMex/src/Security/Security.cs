@@ -43,9 +43,9 @@ namespace DraleMex.Security
             {
                 ecdh.KeyDerivationFunction = ECDiffieHellmanKeyDerivationFunction.Hash;
                 ecdh.HashAlgorithm = CngAlgorithm.Sha256;
-                var privateKeyBytes = ecdh.ExportParameters(true);
+                var privateKey = ecdh.ExportParameters(true);
                 var publicKeyBytes = ecdh.PublicKey.ToByteArray();
-                return (privateKeyBytes, publicKeyBytes);
+                return (privateKey, publicKeyBytes);
             }
         }
 
